@@ -10,13 +10,6 @@ using Xunit;
 
 public class MoverTests
 {
-    private static World Started(World w)
-    {
-        w.Start();
-        w.Run(0.1f);
-        return w;
-    }
-
     private static string[] Order(World w) => w.Cars.OrderBy(c => c.transform.position.z).Select(c => c.id).ToArray();
 
     // How far the car's middle stands from the middle of the crane span.
@@ -35,7 +28,7 @@ public class MoverTests
     [InlineData(true, true, "spans logyard-crane + logyard-storage (same track, cars loaded under the crane): cars come to the crane")]
     public void J9_TheSpansModeAndLayoutAreDescribedOnce(bool sameTrack, bool loading, string what)
     {
-        var w = Started(World.Build(sameTrack, loading));
+        var w = YardTests.Started(World.Build(sameTrack, loading));
         w.Run(65f);
         Assert.Single(w.Lines, l => l.Contains("RadialLogYard: 'logyard': "));
         Assert.Contains("info: RadialLogYard: 'logyard': " + what, w.Lines);
@@ -51,7 +44,7 @@ public class MoverTests
         if (fault == 0) w.Storage.id = "logyard-spare";
         if (fault == 1) w.Industry.Components[0].trackSpans = new TrackSpan[0];
         if (fault == 2) w.Industry.Components[0].trackSpans = new[] { w.Crane, w.Storage };
-        Started(w);
+        YardTests.Started(w);
         w.Run(20f);
         Assert.Contains(w.Lines, l => l.Contains(what));
         Assert.Equal(fault == 2, w.Lines.Any(l => l.Contains("slid the cut")));
@@ -60,7 +53,7 @@ public class MoverTests
     [Fact]
     public void J10_SameTrackTheCutSlidesUpAndDoneHeadCarsGoToTheFarEndUntilItIsBackInOrder()
     {
-        var w = Started(World.Build());
+        var w = YardTests.Started(World.Build());
         w.Run(9.5f);
         Assert.True(OffCrane(w, w.Cars[0]) > 10f);
         w.Run(3f);
@@ -82,7 +75,7 @@ public class MoverTests
     {
         var w = World.Build(sameTrack: false);
         w.Cars[0].Loads[0] = new CarLoadInfo { LoadId = World.Logs, Quantity = 0f };
-        Started(w);
+        YardTests.Started(w);
         RunUntil(w, "L1 (already empty) to the far end of the cut");
         Assert.Equal(new[] { "L2", "L3", "L1" }, Order(w));
         RunUntil(w, "L2 across to the crane, the cut closed up");
@@ -111,7 +104,7 @@ public class MoverTests
             TrainController.Shared.MoveCarCoupleTo(x, w.Cars[2].LocationB, w.Cars[2]);
         }
         string before = string.Join(";", w.Cars.Select(c => c.transform.position));
-        Started(w);
+        YardTests.Started(w);
         w.Run(40f);
         Assert.Equal(before, string.Join(";", w.Cars.Select(c => c.transform.position)));
         if (wait != null) Assert.Contains("info: RadialLogYard: " + wait, w.Lines);
@@ -123,7 +116,7 @@ public class MoverTests
         var w = World.Build();
         TrackSegment s = w.Storage.lower.Value.segment;
         w.Storage.upper = new Location(s, 30f, TrackSegment.End.A);
-        Started(w);
+        YardTests.Started(w);
         RunUntil(w, "waiting: no room for one more car past the far end of the cut on logyard-storage");
         w.Storage.upper = new Location(s, 50f, TrackSegment.End.A);
         w.Run(27f);
@@ -135,7 +128,7 @@ public class MoverTests
     [Fact]
     public void J12_AfterAMoveEachCoupledGroupHasThreeHandbrakesAirConnectedAndCylindersBled()
     {
-        var w = Started(World.Build(cars: 4));
+        var w = YardTests.Started(World.Build(cars: 4));
         w.Run(12.5f);
         Assert.Contains(w.Lines, l => l.Contains("slid the cut of 4"));
         Assert.Equal(3, w.Cars.Count(c => c.air.handbrakeApplied));

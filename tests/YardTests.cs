@@ -8,7 +8,8 @@ using Object = UnityEngine.Object;
 
 public class YardTests
 {
-    private static World Started(World w)
+    // The host starts the mod and runs the first frame.
+    internal static World Started(World w)
     {
         w.Start();
         w.Run(0.1f);
