@@ -180,7 +180,11 @@ namespace Track
 
         public bool IsValid => lower.HasValue && upper.HasValue;
         public float Length => G.GetDistanceBetweenClose(lower.Value, upper.Value);
-        public Vector3 GetCenterPoint() => G.Along(G.Route(lower.Value, upper.Value), Length / 2f);
+        public Vector3 GetCenterPoint()
+        {
+            var route = G.Route(lower.Value, upper.Value);
+            return G.Along(route, Graph.Length(route) / 2f);
+        }
         public IEnumerable<TrackSegment> GetSegments() => G.Route(lower.Value, upper.Value).Select(leg => leg.s).Distinct();
 
         public bool Contains(Location l) =>
