@@ -61,7 +61,7 @@ namespace RadialLogYard
         private Transform _standin;
         private Industry _industry;
         private float _capacity;
-        private Load _load_;
+        private Load _logLoad;
         private bool _warned;
         private Car _active;
         private float _simTime;
@@ -96,19 +96,19 @@ namespace RadialLogYard
 
         public static Yard Create(Transform marker)
         {
-            Transform F(Transform from, string path) => from != null ? from.Find(path) : null;
+            Transform Find(Transform from, string path) => from != null ? from.Find(path) : null;
 
             Yard yard = new Yard { Marker = marker };
-            yard.Slew = F(marker, "Slew");
-            yard._carriage = F(yard.Slew, "Carriage");
-            yard._hook = F(yard._carriage, "Hook");
-            yard._rotator = F(yard._hook, "Rotator");
-            yard._ropes = F(yard._carriage, "Ropes");
-            yard._pivA = F(yard._rotator, "JawPivotA");
-            yard._pivB = F(yard._rotator, "JawPivotB");
-            yard._load = F(yard._rotator, "Load");
-            yard._standin = F(marker, "StandinLog");
-            Transform ring = F(marker, "Ring");
+            yard.Slew = Find(marker, "Slew");
+            yard._carriage = Find(yard.Slew, "Carriage");
+            yard._hook = Find(yard._carriage, "Hook");
+            yard._rotator = Find(yard._hook, "Rotator");
+            yard._ropes = Find(yard._carriage, "Ropes");
+            yard._pivA = Find(yard._rotator, "JawPivotA");
+            yard._pivB = Find(yard._rotator, "JawPivotB");
+            yard._load = Find(yard._rotator, "Load");
+            yard._standin = Find(marker, "StandinLog");
+            Transform ring = Find(marker, "Ring");
             // Only these parts are required; other missing parts are skipped when posing.
             if (yard.Slew == null || yard._rotator == null || ring == null || yard._load == null)
             {
@@ -130,7 +130,7 @@ namespace RadialLogYard
                 Transform barrel = yard._rotator.Find("Barrel" + i);
                 if (barrel == null)
                     break;
-                Transform rod = F(yard._pivA, "Rod" + i) ?? F(yard._pivB, "Rod" + i);
+                Transform rod = Find(yard._pivA, "Rod" + i) ?? Find(yard._pivB, "Rod" + i);
                 if (rod != null)
                     yard._cyls.Add((barrel, rod));
             }
@@ -191,12 +191,12 @@ namespace RadialLogYard
             OpsController ops = OpsController.Shared;
             if (ops == null || ops.AllIndustries == null)
                 return;
-            if ((object)_load_ == null)
-                _load_ = CarLoadLibrary.GetLoad(LoadId);
-            if ((object)_load_ == null)
+            if ((object)_logLoad == null)
+                _logLoad = CarLoadLibrary.GetLoad(LoadId);
+            if ((object)_logLoad == null)
                 return;
 
-            Industry industry = NearestStoring(ops, _load_, Marker.position, out float capacity);
+            Industry industry = NearestStoring(ops, _logLoad, Marker.position, out float capacity);
             if ((object)industry == null)
             {
                 // The warning is logged once; the ring stays full while no industry is found.
@@ -222,7 +222,7 @@ namespace RadialLogYard
 
             // A fraction of capacity scaled to 24 stacks. Example: 500 of capacity 1000 gives 12.
             // The Max(1) keeps zero capacity from dividing by zero.
-            float fill = Mathf.Clamp01(industry.Storage.QuantityInStorage(_load_, (string)null) / Mathf.Max(1f, _capacity)) * 24f;
+            float fill = Mathf.Clamp01(industry.Storage.QuantityInStorage(_logLoad, (string)null) / Mathf.Max(1f, _capacity)) * 24f;
             // A 0.65 hysteresis stops the ring flickering when fill hovers near a half. Example:
             // shown 12 redraws only from 12.65 up or 11.35 down.
             if (_shown < 0 || Mathf.Abs(fill - _shown) >= 0.65f)
@@ -341,7 +341,7 @@ namespace RadialLogYard
                 return;
             _cars.Clear();
             _seen.Clear();
-            List<Car> tmp = new List<Car>();
+            List<Car> onSpan = new List<Car>();
 
             void FromSpans(Track.TrackSpan[] spans)
             {
@@ -351,9 +351,9 @@ namespace RadialLogYard
                 {
                     if (span == null)
                         continue;
-                    tmp.Clear();
-                    tc.GetCarsOnSpan(span, tmp, int.MaxValue);
-                    foreach (Car car in tmp)
+                    onSpan.Clear();
+                    tc.GetCarsOnSpan(span, onSpan, int.MaxValue);
+                    foreach (Car car in onSpan)
                     {
                         // Spans can overlap between components, so cars are kept once by id.
                         if (car != null && _seen.Add(car.id))
