@@ -61,11 +61,11 @@ namespace RadialLogYard
 
             Vector3 yardGame = Helpers.WorldTransformer.WorldToGame(yardWorld);
             TrackSpan crane = null, store = null;
-            string word = null;
-            // best is a squared distance: 90000 = 300 m × 300 m, about 984 ft, so only -crane
+            string prefix = null;
+            // best is a squared distance: Near is 300 m, about 984 ft, so only -crane
             // spans whose centre is within 300 m horizontally of the yard start qualify, and the
             // nearest one wins.
-            float best = 90000f;                       // start within 300 m of the yard start
+            float best = Near * Near;                       // start within 300 m of the yard start
             TrackSpan[] all = UnityEngine.Object.FindObjectsByType<TrackSpan>(FindObjectsSortMode.None);
             var storages = new Dictionary<string, TrackSpan>();
             foreach (TrackSpan s in all)
@@ -80,11 +80,11 @@ namespace RadialLogYard
                 float dx = c.x - yardGame.x, dz = c.z - yardGame.z;
                 float d = dx * dx + dz * dz;
                 if (d >= best) continue;
-                // "-crane" is 6 characters; word is the prefix used to look up the matching
+                // "-crane" is 6 characters; prefix is used to look up the matching
                 // storage span.
-                best = d; crane = s; word = id.Substring(0, id.Length - 6);
+                best = d; crane = s; prefix = id.Substring(0, id.Length - 6);
             }
-            if (crane != null) storages.TryGetValue(word, out store);
+            if (crane != null) storages.TryGetValue(prefix, out store);
 
             int mode = 0;
             bool obsolete = false;
@@ -99,8 +99,8 @@ namespace RadialLogYard
                     if (!mine) continue;
                     // If several components list the crane span, the last log one found sets the
                     // mode.
-                    if (c is Model.Ops.IndustryUnloader u && u.loadId == "rr/logs") mode = +1;
-                    else if (c is Model.Ops.IndustryLoaderBase l && l.loadId == "rr/logs") mode = -1;
+                    if (c is Model.Ops.IndustryUnloader unloader && unloader.loadId == Yard.LoadId) mode = +1;
+                    else if (c is Model.Ops.IndustryLoaderBase loader && loader.loadId == Yard.LoadId) mode = -1;
                 }
             bool same = crane != null && store != null && SameTrack(crane, store);
 
@@ -109,7 +109,7 @@ namespace RadialLogYard
                 : crane == null
                     ? "a -storage span but no -crane span within 980 ft: cars are not moved"
                     : store == null
-                        ? "span " + crane.id + " but no matching '" + word + "-storage' span: cars are not moved"
+                        ? "span " + crane.id + " but no matching '" + prefix + "-storage' span: cars are not moved"
                         : mode == 0
                             ? "spans " + crane.id + " + " + store.id + ", but " + crane.id +
                               " is not ticked on " + ind.identifier +
@@ -330,39 +330,39 @@ namespace RadialLogYard
 
             if (onCrane.Count == 1)
             {
-                Model.Car a = onCrane[0];
+                Model.Car underCrane = onCrane[0];
                 // A car still being worked stays put. A done car also stays when the storage span
                 // is empty, because there is no tail to couple it to.
-                if (NeedsWork(a) || line.Count == 0)
+                if (NeedsWork(underCrane) || line.Count == 0)
                 {
                     Wait(null);
                     return false;                                             // a working crane is not moved
                 }
                 // Done: back to the far end of the cut.
                 Model.Car last = line[line.Count - 1];
-                if (!RoomBeyond(last, a.carLength, cm, mine))
+                if (!RoomBeyond(last, underCrane.carLength, cm, mine))
                 { Block("no room for one more car past the far end of the cut on " + _storage.id); return false; }
                 Location to = FarEnd(last, cm);
-                if (!PathClear(a.LocationFor(a.ClosestLogicalEndTo(to, G)), to, mine))
+                if (!PathClear(underCrane.LocationFor(underCrane.ClosestLogicalEndTo(to, G)), to, mine))
                 { Block("no clear route from " + _crane.id + " back to the far end of the cut (crossovers?)"); return false; }
-                Transaction(mine, () => TC.MoveCarCoupleTo(a, to, last));
-                ModEntryPoint.Log?.Info("RadialLogYard: " + a.DisplayName + " (" + Done + ") back to the far end of the cut");
+                Transaction(mine, () => TC.MoveCarCoupleTo(underCrane, to, last));
+                ModEntryPoint.Log?.Info("RadialLogYard: " + underCrane.DisplayName + " (" + Done + ") back to the far end of the cut");
                 Wait(null);
                 return true;
             }
 
             if (line.Count == 0) return false;                        // nothing on the storage span
-            Model.Car k0 = line[0];
-            if (_firstId == null) _firstId = k0.id;
+            Model.Car head = line[0];
+            if (_firstId == null) _firstId = head.id;
 
             // No car on the crane: the car nearest the crane is the next one.
             List<Model.Car> rest = line.Skip(1).ToList();
-            // The location at k0's crane-side end, facing away from k0. The remaining cars are
+            // The location at the head's crane-side end, facing away from it. The remaining cars are
             // laid out from here when the cut closes up.
-            Location near = Away(NearEnd(k0, cm), FarEnd(k0, cm));     // the crane end of the cut
+            Location near = Away(NearEnd(head, cm), FarEnd(head, cm));     // the crane end of the cut
 
             // A car already done goes to the far end of the cut and the rest close up behind it.
-            if (!NeedsWork(k0))
+            if (!NeedsWork(head))
             {
                 if (line.All(c => !NeedsWork(c)))
                 {
@@ -370,27 +370,27 @@ namespace RadialLogYard
                     return false;                                         // nothing left to move
                 }
                 Model.Car last = line[line.Count - 1];
-                if (!RoomBeyond(last, k0.carLength, cm, mine))
+                if (!RoomBeyond(last, head.carLength, cm, mine))
                 { Block("no room for one more car past the far end of the cut on " + _storage.id); return false; }
                 Transaction(mine, () => {
-                    TC.MoveCarCoupleTo(k0, FarEnd(last, cm), last);     // storage end of the cut, up against the rest
-                    LayOut(rest.Concat(new[] { k0 }).ToList(), near);    // the cut closes up behind it
+                    TC.MoveCarCoupleTo(head, FarEnd(last, cm), last);     // storage end of the cut, up against the rest
+                    LayOut(rest.Concat(new[] { head }).ToList(), near);    // the cut closes up behind it
                 });
-                ModEntryPoint.Log?.Info("RadialLogYard: " + k0.DisplayName + " (already " + Done + ") to the far end of the cut");
+                ModEntryPoint.Log?.Info("RadialLogYard: " + head.DisplayName + " (already " + Done + ") to the far end of the cut");
                 Wait(null);
                 return true;
             }
             Location from = CraneMid();
-            if (!PathClear(k0.LocationFor(k0.ClosestLogicalEndTo(from, G)), from, mine))
+            if (!PathClear(head.LocationFor(head.ClosestLogicalEndTo(from, G)), from, mine))
             { Block("no clear route from the cut to " + _crane.id + " (crossovers?)"); return false; }
             // The crane's lower end is passed as the cut side, so a car driven across always sits
             // the same way on the crane.
-            Location at = AnchorOnCrane(k0, _crane.lower.Value);
+            Location at = AnchorOnCrane(head, _crane.lower.Value);
             Transaction(mine, () => {
-                TC.MoveCar(k0, at);                                     // under the crane
+                TC.MoveCar(head, at);                                     // under the crane
                 if (rest.Count > 0) LayOut(rest, near);                  // and the rest of the cut is pulled up behind
             });
-            ModEntryPoint.Log?.Info("RadialLogYard: " + k0.DisplayName + " across to the crane" + (rest.Count > 0 ? ", the cut closed up" : ""));
+            ModEntryPoint.Log?.Info("RadialLogYard: " + head.DisplayName + " across to the crane" + (rest.Count > 0 ? ", the cut closed up" : ""));
             Wait(null);
             return true;
         }
@@ -399,11 +399,11 @@ namespace RadialLogYard
         private void LayOut(List<Model.Car> cars, Location front)
         {
             TC.MoveCar(cars[0], front);
-            Vector3 front_ = G.GetPosition(front);
+            Vector3 frontPos = G.GetPosition(front);
             // Each car couples to the end of the one before it that lies farthest from front. cars
             // must not be empty.
             for (int i = 1; i < cars.Count; i++)
-                TC.MoveCarCoupleTo(cars[i], FarEnd(cars[i - 1], front_), cars[i - 1]);
+                TC.MoveCarCoupleTo(cars[i], FarEnd(cars[i - 1], frontPos), cars[i - 1]);
         }
 
         // All moves in one transaction, then the brakes are set on the moved cars.
