@@ -10,7 +10,7 @@ using Xunit;
 public class LifecycleTests
 {
     [Fact]
-    public void J1_ModLoadLogsTheVersionAndUnloadRemovesARunnerStillThere()
+    public void ModLoadLogsTheVersionAndUnloadRemovesARunnerStillThere()
     {
         var w = World.Build();
         w.Start();
@@ -22,7 +22,7 @@ public class LifecycleTests
     }
 
     [Fact]
-    public void J2_WorldLoadStartsARunnerAndUnloadDestroysItAndResetsTheLogRequest()
+    public void WorldLoadStartsARunnerAndUnloadDestroysItAndResetsTheLogRequest()
     {
         var w = World.Build();
         w.Start();

@@ -26,7 +26,7 @@ public class MoverTests
     [InlineData(true, false, "spans logyard-crane + logyard-storage (same track, cars unloaded under the crane): cars come to the crane")]
     [InlineData(false, false, "spans logyard-crane + logyard-storage (another track, cars unloaded under the crane): cars come to the crane")]
     [InlineData(true, true, "spans logyard-crane + logyard-storage (same track, cars loaded under the crane): cars come to the crane")]
-    public void J9_TheSpansModeAndLayoutAreDescribedOnce(bool sameTrack, bool loading, string what)
+    public void TheSpansModeAndLayoutAreDescribedOnce(bool sameTrack, bool loading, string what)
     {
         var w = YardTests.Started(World.Build(sameTrack, loading));
         w.Run(65f);
@@ -38,7 +38,7 @@ public class MoverTests
     [InlineData(0, "span logyard-crane but no matching 'logyard-storage' span: cars are not moved")]
     [InlineData(1, "spans logyard-crane + logyard-storage, but logyard-crane is not ticked on logyard's log unloader or loader: cars are not moved")]
     [InlineData(2, "(same track, cars unloaded under the crane): cars come to the crane; note logyard-storage is ticked on the industry too")]
-    public void J9_SpansWithoutATwinOrAModeMoveNothingAndATickedStorageIsNoted(int fault, string what)
+    public void SpansWithoutATwinOrAModeMoveNothingAndATickedStorageIsNoted(int fault, string what)
     {
         var w = World.Build();
         if (fault == 0) w.Storage.id = "logyard-spare";
@@ -51,7 +51,7 @@ public class MoverTests
     }
 
     [Fact]
-    public void J10_SameTrackTheCutSlidesUpAndDoneHeadCarsGoToTheFarEndUntilItIsBackInOrder()
+    public void SameTrackTheCutSlidesUpAndDoneHeadCarsGoToTheFarEndUntilItIsBackInOrder()
     {
         var w = YardTests.Started(World.Build());
         w.Run(9.5f);
@@ -71,7 +71,7 @@ public class MoverTests
     }
 
     [Fact]
-    public void J11_OtherTrackEachCarIsDrivenAcrossAndBackToTheFarEndAndDoneCarsRotate()
+    public void OtherTrackEachCarIsDrivenAcrossAndBackToTheFarEndAndDoneCarsRotate()
     {
         var w = World.Build(sameTrack: false);
         w.Cars[0].Loads[0] = new CarLoadInfo { LoadId = World.Logs, Quantity = 0f };
@@ -92,7 +92,7 @@ public class MoverTests
     [InlineData(0, null)]
     [InlineData(1, "waiting: car X on the spans is not a log car, nothing is moved")]
     [InlineData(2, "waiting: X (off the spans) is coupled to the cut, nothing is moved")]
-    public void J12_NothingMovesOffTheHostWithANonLogCarOrWithACarCoupledOffTheSpans(int fault, string wait)
+    public void NothingMovesOffTheHostWithANonLogCarOrWithACarCoupledOffTheSpans(int fault, string wait)
     {
         var w = World.Build();
         if (fault == 0) StateManager.IsHost = false;
@@ -111,7 +111,7 @@ public class MoverTests
     }
 
     [Fact]
-    public void J12_WithNoRoomPastTheCutTheMoveWaits30Seconds()
+    public void WithNoRoomPastTheCutTheMoveWaits30Seconds()
     {
         var w = World.Build();
         TrackSegment s = w.Storage.lower.Value.segment;
@@ -126,7 +126,7 @@ public class MoverTests
     }
 
     [Fact]
-    public void J12_AfterAMoveEachCoupledGroupHasThreeHandbrakesAirConnectedAndCylindersBled()
+    public void AfterAMoveEachCoupledGroupHasThreeHandbrakesAirConnectedAndCylindersBled()
     {
         var w = YardTests.Started(World.Build(cars: 4));
         w.Run(12.5f);

@@ -34,7 +34,7 @@ public class YardTests
     }
 
     [Fact]
-    public void J3_MarkersBecomeYardsEveryScanAndAnIncompleteOneIsWarnedAboutAndLeftAlone()
+    public void MarkersBecomeYardsEveryScanAndAnIncompleteOneIsWarnedAboutAndLeftAlone()
     {
         var w = World.Build();
         Transform bare = new GameObject("RadialLogYard|bare").transform;
@@ -53,7 +53,7 @@ public class YardTests
     }
 
     [Fact]
-    public void J4_LaddersWithin80MetresTurnWithTheCraneFromWhereTheyStood()
+    public void LaddersWithin80MetresTurnWithTheCraneFromWhereTheyStood()
     {
         var w = World.Build();
         Transform far = new GameObject("Far").transform;
@@ -73,7 +73,7 @@ public class YardTests
     [Theory]
     [InlineData(true, "log-large-01(Clone)")]
     [InlineData(false, "StandinLog(Clone)")]
-    public void J5_SlotsGetCopiesOfTheGamesLogOrTheStandInWithoutCollidersAtMost60AFrame(bool gameLog, string copy)
+    public void SlotsGetCopiesOfTheGamesLogOrTheStandInWithoutCollidersAtMost60AFrame(bool gameLog, string copy)
     {
         var w = World.Build(gameLog: gameLog);
         w.Industry.Storage.Quantities[World.Logs] = World.Capacity;
@@ -88,7 +88,7 @@ public class YardTests
     }
 
     [Fact]
-    public void J6_TheRingShowsTheStoredShareWithItsCapAtTheCount()
+    public void TheRingShowsTheStoredShareWithItsCapAtTheCount()
     {
         var w = World.Build();
         w.Industry.Storage.Quantities[World.Logs] = World.Capacity / 2f;
@@ -100,7 +100,7 @@ public class YardTests
     }
 
     [Fact]
-    public void J6_TheRingRedrawsOnlyPastThe065Hysteresis()
+    public void TheRingRedrawsOnlyPastThe065Hysteresis()
     {
         var w = World.Build();
         w.Industry.Storage.Quantities[World.Logs] = World.Capacity / 2f;
@@ -114,7 +114,7 @@ public class YardTests
     }
 
     [Fact]
-    public void J6_WithNoIndustryWithin500MetresTheRingIsFullTheCranParkedAndOneWarningLogged()
+    public void WithNoIndustryWithin500MetresTheRingIsFullTheCraneParkedAndOneWarningLogged()
     {
         var w = World.Build();
         w.Industry.Position = Helpers.WorldTransformer.WorldToGame(new Vector3(400f, 0f, 400f));
@@ -130,7 +130,7 @@ public class YardTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public void J7_TheCraneCarriesCarToPileWhenCarsUnloadAndPileToCarWhenTheyLoadThenParks(bool loading)
+    public void TheCraneCarriesCarToPileWhenCarsUnloadAndPileToCarWhenTheyLoadThenParks(bool loading)
     {
         var w = Started(World.Build(loading: loading));
         (float grab, float release) = Cycle(w);
@@ -149,7 +149,7 @@ public class YardTests
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public void J8_APlayerOnALadderOrOnTheCraneFreezesItWhileTheRingStillFills(bool onLadder)
+    public void APlayerOnALadderOrOnTheCraneFreezesItWhileTheRingStillFills(bool onLadder)
     {
         var w = Started(World.Build());
         while (!World.Carrying(w.Marker)) w.Run(0.1f);
@@ -169,7 +169,7 @@ public class YardTests
     }
 
     [Fact]
-    public void J13_AYardThatThrowsIsReportedOnceAndSkippedWhileAnotherGoesOn()
+    public void AYardThatThrowsIsReportedOnceAndSkippedWhileAnotherGoesOn()
     {
         var w = World.Build();
         w.AddYard(new Vector3(3000f, 0f, 0f));
