@@ -205,7 +205,11 @@ namespace RadialLogYard.Example
             Industry.Storage.Quantities[Logs] = stored - q;
         }
 
-        private static float Off(Car car, Vector3 mid) => Mathf.Sqrt((WorldTransformer.WorldToGame(car.transform.position) - mid).sqrMagnitude);
+        // How far the car's middle stands from mid.
+        public static float Off(Car car, Vector3 mid) => Mathf.Sqrt((WorldTransformer.WorldToGame(car.transform.position) - mid).sqrMagnitude);
+
+        // The cars in their order along the track.
+        public IEnumerable<Car> AlongTheTrack() => Cars.OrderBy(c => c.transform.position.z);
 
         // The slew angle in degrees, from +x toward +z, as the crane's transform shows it.
         public static float SlewAngle(Transform marker)
@@ -221,7 +225,7 @@ namespace RadialLogYard.Example
         public string Describe() =>
             string.Format("{0} stacks, slew {1:0}°, {2}; cars along the track: {3}", Stacks(Marker), SlewAngle(Marker),
                 Carrying(Marker) ? "carrying logs" : "empty grapple",
-                string.Join(", ", Cars.OrderBy(c => c.transform.position.z)
+                string.Join(", ", AlongTheTrack()
                     .Select(c => string.Format("{0} {1:0}%", c.DisplayName, 100f * (c.Loads[0]?.Quantity ?? 0f) / CarLoad))));
     }
 }

@@ -1,20 +1,17 @@
 using System;
 using System.Linq;
 using Game.State;
-using Helpers;
 using Model;
 using RadialLogYard.Example;
 using Track;
-using UnityEngine;
 using Xunit;
 
 public class MoverTests
 {
-    private static string[] Order(World w) => w.Cars.OrderBy(c => c.transform.position.z).Select(c => c.id).ToArray();
+    private static string[] Order(World w) => w.AlongTheTrack().Select(c => c.id).ToArray();
 
     // How far the car's middle stands from the middle of the crane span.
-    private static float OffCrane(World w, Car car) =>
-        Mathf.Sqrt((WorldTransformer.WorldToGame(car.transform.position) - w.Crane.GetCenterPoint()).sqrMagnitude);
+    private static float OffCrane(World w, Car car) => World.Off(car, w.Crane.GetCenterPoint());
 
     private static void RunUntil(World w, string line)
     {

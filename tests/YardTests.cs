@@ -124,7 +124,7 @@ public class YardTests
         Assert.Equal(24, World.Stacks(w.Marker));
         Assert.Equal(0f, World.SlewAngle(w.Marker));
         Assert.False(World.Carrying(w.Marker));
-        Assert.Equal(new[] { "L1", "L2", "L3" }, w.Cars.OrderBy(c => c.transform.position.z).Select(c => c.id));
+        Assert.Equal(new[] { "L1", "L2", "L3" }, w.AlongTheTrack().Select(c => c.id));
     }
 
     [Theory]
